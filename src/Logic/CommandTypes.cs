@@ -41,18 +41,4 @@ namespace Pelnenia.Moneterka.Logic
         /// </summary>
         CommandError = 0xFF,
     }
-
-    public class CommandTypeTools
-    {
-        public static int ExpectedResponseLength(CommandTypeSent command)
-        {
-            switch (command)
-            {
-                // Only the event dump is long: 16 records of 32 bytes. Every other reply is one
-                // 8-byte frame.
-                case CommandTypeSent.CommandGetEvent: return 512;
-                default: return 8;
-            }
-        }
-    }
 }
