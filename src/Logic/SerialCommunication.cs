@@ -83,11 +83,17 @@ namespace Pelnenia.Moneterka.Logic
                 try
                 {
                     // Clearing stale input also tests the cached port: if it throws, the port is
-                    // dropped and the scan runs again.
+                    // closed and dropped, and the scan runs again.
                     serialPort.DiscardInBuffer();
                 }
                 catch
                 {
+                    try
+                    {
+                        serialPort.Close();
+                    }
+                    catch
+                    { }
                     serialPort = null;
                 }
             }
@@ -309,10 +315,15 @@ namespace Pelnenia.Moneterka.Logic
                 var hour = Common.FromBCD(result[2], 0, 4) + Common.FromBCD(result[2], 4, 2) * 10;
                 var minute = Common.FromBCD(result[1], 0, 4) + Common.FromBCD(result[1], 4, 3) * 10;
                 var second = Common.FromBCD(result[0], 0, 4) + Common.FromBCD(result[0], 4, 3) * 10;
-                // An out-of-range BCD value makes DateTime throw here. SendReadCommand does not
-                // catch that.
-                var dt = new DateTime(year, month, day, hour, minute, second);
-                devConf.CurrentTime = dt;
+                // An out-of-range BCD value (for example month 0 after a battery loss) makes
+                // DateTime throw; the clock is then left at its default and the read goes on.
+                try
+                {
+                    var dt = new DateTime(year, month, day, hour, minute, second);
+                    devConf.CurrentTime = dt;
+                }
+                catch (ArgumentOutOfRangeException)
+                { }
             }
         }
 
@@ -361,7 +372,7 @@ namespace Pelnenia.Moneterka.Logic
             var toSend = new byte[7];
             // The whole units go in byte 0 and the hundredths in byte 1. For example, 2.50 becomes
             // 2 and 50. Whole parts above 255 wrap.
-            toSend[0] = (byte)price;
+            toSend[0] = (byte)(int)price;
             toSend[1] = (byte)((int)(100 * price) % 100);
             return SendWriteCommand(CommandTypeSent.CommandSetPrice,toSend);
         }
@@ -570,9 +581,9 @@ namespace Pelnenia.Moneterka.Logic
         {
             // An identity reply must also carry the 0xFF 0xAC marker. For every other command,
             // only the length is checked.
-            if (command == CommandTypeSent.CommandGetId && receivedBytes.Length == CommandTypeTools.ExpectedResponseLength(command) && receivedBytes[0] == 0xFF && receivedBytes[1] == 0xAC)
+            if (command == CommandTypeSent.CommandGetId)
             {
-                return true;
+                return receivedBytes.Length == CommandTypeTools.ExpectedResponseLength(command) && receivedBytes[0] == 0xFF && receivedBytes[1] == 0xAC;
             }
             else if (command == CommandTypeSent.CommandGetEvent)
             {

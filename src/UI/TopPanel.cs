@@ -303,7 +303,8 @@ namespace Pelnenia.Moneterka.UI
             deviceConfiguration = conf.ShallowCopy();
             tbId.Text = conf.IDString;
             tbDeviceName.Text = conf.DeviceName;
-            dateTimePicker1.Value = conf.CurrentTime;
+            // A clock that held no date (DateTime.MinValue) shows as the picker's earliest date.
+            dateTimePicker1.Value = conf.CurrentTime < dateTimePicker1.MinDate ? dateTimePicker1.MinDate : conf.CurrentTime;
             nudPrice.Value = conf.Price;
             SetCurrency(conf);
             nudCoinLimit.Value = conf.CoinLimit;

@@ -128,6 +128,9 @@ namespace Pelnenia.Moneterka.DeviceStandIn
         int id = 0x0A0B0C;
         int firmware = 0x0102;
         TimeSpan clockOffset = TimeSpan.Zero;
+        // Day, month and year as written when they make no date (month 0, as after a battery
+        // loss); the clock reports them until a valid date is written.
+        byte[] heldDate;
         byte indicator, currency, rtc, actionTime, idleTime, price, priceHundredths;
         int coinLimit;
         // Money in the box in hundredths, and the coin counters: total, 1 to 6, other.
@@ -248,6 +251,9 @@ namespace Pelnenia.Moneterka.DeviceStandIn
                     AddRecord(PCConnected, clock);
                     return Reply(0xFF, 0xAC, id >> 16, id >> 8, id, firmware >> 8, firmware);
                 case 0x0B:
+                    if (heldDate != null)
+                        return Reply(ToBcd(clock.Second), ToBcd(clock.Minute), ToBcd(clock.Hour), Weekday(clock),
+                            heldDate[0], heldDate[1], heldDate[2]);
                     return Reply(ToBcd(clock.Second), ToBcd(clock.Minute), ToBcd(clock.Hour), Weekday(clock),
                         ToBcd(clock.Day), ToBcd(clock.Month), ToBcd(clock.Year - 2000));
                 case 0x0C:
@@ -262,8 +268,16 @@ namespace Pelnenia.Moneterka.DeviceStandIn
                         - DateTime.Now;
                     break;
                 case 0x03:
-                    clockOffset = new DateTime(FromBcd(frame[4]) + 2000, FromBcd(frame[3]), FromBcd(frame[2]))
-                        .Add(clock.TimeOfDay) - DateTime.Now;
+                    heldDate = null;
+                    try
+                    {
+                        clockOffset = new DateTime(FromBcd(frame[4]) + 2000, FromBcd(frame[3]), FromBcd(frame[2]))
+                            .Add(clock.TimeOfDay) - DateTime.Now;
+                    }
+                    catch (ArgumentOutOfRangeException)
+                    {
+                        heldDate = new[] { frame[2], frame[3], frame[4] };
+                    }
                     break;
                 case 0x04:
                     actionTime = frame[1];

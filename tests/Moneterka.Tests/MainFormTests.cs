@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Windows.Forms;
 using Pelnenia.Moneterka.Logic;
 using Pelnenia.Moneterka.UI;
@@ -47,6 +48,31 @@ namespace Pelnenia.Moneterka.Tests
                 Assert.Equal(conf.RTCCalibrationValue, (int)Find<NumericUpDown>(form, "nudRTC").Value);
                 Assert.NotEqual(0, Find<DataGridView>(form, "dgvEvents").Rows.Count);
                 Assert.Contains("CommandGetEvent successfull", Find<TextBox>(form, "tbLog").Text);
+            }
+        }
+
+        [Fact]
+        public void ReadGoesOnPastAClockThatHoldsNoDate()
+        {
+            // Month 0, as a clock reports it after a battery loss.
+            typeof(SerialCommunication).GetMethod("SendWriteCommand", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(SerialCommunication.Serial,
+                    new object[] { CommandTypeSent.CommandSetDate, new byte[] { 1, 1, 0, 0x26, 0, 0, 0 } });
+            try
+            {
+                var conf = SerialCommunication.Serial.ReadDeviceSettings();
+                Assert.Equal(DateTime.MinValue, conf.CurrentTime);
+                Assert.InRange(conf.Currency, 1, 3);
+                using (var form = new MainForm())
+                {
+                    form.Show();
+                    Find<Button>(form, "btnRead").PerformClick();
+                    Assert.Equal(conf.CoinLimit, (int)Find<NumericUpDown>(form, "nudCoinLimit").Value);
+                }
+            }
+            finally
+            {
+                SerialCommunication.Serial.SetCurrentTime();
             }
         }
 
