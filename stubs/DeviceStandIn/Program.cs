@@ -251,11 +251,9 @@ namespace Pelnenia.Moneterka.DeviceStandIn
                     AddRecord(PCConnected, clock);
                     return Reply(0xFF, 0xAC, id >> 16, id >> 8, id, firmware >> 8, firmware);
                 case 0x0B:
-                    if (heldDate != null)
-                        return Reply(ToBcd(clock.Second), ToBcd(clock.Minute), ToBcd(clock.Hour), Weekday(clock),
-                            heldDate[0], heldDate[1], heldDate[2]);
+                    var date = heldDate ?? new[] { ToBcd(clock.Day), ToBcd(clock.Month), ToBcd(clock.Year - 2000) };
                     return Reply(ToBcd(clock.Second), ToBcd(clock.Minute), ToBcd(clock.Hour), Weekday(clock),
-                        ToBcd(clock.Day), ToBcd(clock.Month), ToBcd(clock.Year - 2000));
+                        date[0], date[1], date[2]);
                 case 0x0C:
                     return Reply(indicator, currency, coinLimit >> 8, coinLimit);
                 case 0x0F:
