@@ -283,10 +283,10 @@ namespace Pelnenia.Moneterka.Logic
                 List<Event> events = new List<Event>();
                 for (int i = 0; i < 16; i++)
                 {
-                    var eventDouble = new Event(result.Skip(32 * i).Take(32).ToArray());
+                    var deviceEvent = new Event(result.Skip(32 * i).Take(32).ToArray());
                     // Unused or undated slots are dropped, so the array can have fewer than 16
                     // entries.
-                    if (!eventDouble.IsEmpty) events.Add(eventDouble);
+                    if (!deviceEvent.IsEmpty) events.Add(deviceEvent);
                 }
                 // Newest first. Events[0] is then the most recent record, and the current settings
                 // are copied from it.
@@ -563,9 +563,9 @@ namespace Pelnenia.Moneterka.Logic
                 var list = new List<byte>();
                 for (var i = 0; i < 512; i += 32)
                 {
-                    var en = receivedBytes.Skip(i).Take(32).ToArray();
-                    Decode(en);
-                    list.AddRange(en);
+                    var block = receivedBytes.Skip(i).Take(32).ToArray();
+                    Decode(block);
+                    list.AddRange(block);
                 }
                 return list.ToArray();
             }
