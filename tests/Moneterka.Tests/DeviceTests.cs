@@ -11,7 +11,7 @@ using Xunit;
 namespace Pelnenia.Moneterka.Tests
 {
     /// <summary>
-    /// The device jobs, against the device stand-in that stubs/with-device puts on a serial port.
+    /// The device commands, against the device stand-in that stubs/with-device puts on a serial port.
     /// The device keeps its state for the whole run, so each test sets what it reads back.
     /// </summary>
     public class DeviceTests
