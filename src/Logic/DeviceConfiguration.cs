@@ -73,8 +73,7 @@ namespace Pelnenia.Moneterka.Logic
         public DeviceConfiguration ShallowCopy()
         {
             // Events is shared with the original, not copied.
-            var dev = (DeviceConfiguration)MemberwiseClone();
-            return dev;
+            return (DeviceConfiguration)MemberwiseClone();
         }
     }
 }

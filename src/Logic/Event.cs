@@ -99,8 +99,7 @@ namespace Pelnenia.Moneterka.Logic
             {
                 try
                 {
-                    DateTime dt = new DateTime(Year, Month, DayOfMonth, Hours, Minutes, 0);
-                    return dt;
+                    return new DateTime(Year, Month, DayOfMonth, Hours, Minutes, 0);
                 }
                 catch { }
                 return null;
@@ -120,14 +119,14 @@ namespace Pelnenia.Moneterka.Logic
         public decimal Price
         {
             // Whole units plus hundredths, the same layout SetPrice writes.
-            get { return (decimal)data[8] + (decimal)data[9] / 100.0m; }
+            get { return data[8] + data[9] / 100.0m; }
         }
 
         public decimal MoneySum
         {
             // A 16-bit big-endian whole part plus hundredths. For example, 1, 2 and 50 gives
             // 258.50.
-            get { return data[10] * 256 + data[11] + (decimal)data[12] / 100.0m; }
+            get { return data[10] * 256 + data[11] + data[12] / 100.0m; }
         }
 
         public int CoinTotalCount
@@ -173,7 +172,7 @@ namespace Pelnenia.Moneterka.Logic
         public double BoardTemp
         {
             // Each raw step is 0.4 degrees, starting from -28. For example, 100 gives 12.0.
-            get { return -28.0 + (double)data[29] / 5.0 * 2.0; }
+            get { return -28.0 + data[29] / 5.0 * 2.0; }
         }
 
         EventType TypeOfEvent

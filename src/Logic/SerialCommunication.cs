@@ -99,8 +99,7 @@ namespace Pelnenia.Moneterka.Logic
             }
             if (serialPort == null)
             {
-                var portNames = System.IO.Ports.SerialPort.GetPortNames().ToList();
-                foreach (var port in portNames)
+                foreach (var port in SerialPort.GetPortNames())
                 {
                     var serialPortTest = new SerialPort(port);
                     // A 1 MiB buffer leaves room for the 512-byte event dump and any leftover
@@ -127,7 +126,7 @@ namespace Pelnenia.Moneterka.Logic
                         while (serialPortTest.BytesToRead < receivedBytes.Length && delay > 0)
                         {
                             delay--;
-                            System.Threading.Thread.Sleep(1);
+                            Thread.Sleep(1);
                         }
                         // This reads at most 8 bytes. After the 5 s ReadTimeout, a port that stays
                         // silent throws and is closed in the catch below.
@@ -290,7 +289,7 @@ namespace Pelnenia.Moneterka.Logic
                 }
                 // Newest first. Events[0] is then the most recent record, and the current settings
                 // are copied from it.
-                devConf.Events = events.OrderByDescending(e => e.Date).ToList().ToArray();
+                devConf.Events = events.OrderByDescending(e => e.Date).ToArray();
                 if (devConf.Events.Length > 0)
                 {
                     devConf.ActionTime = devConf.Events[0].ActionTime;
@@ -319,8 +318,7 @@ namespace Pelnenia.Moneterka.Logic
                 // DateTime throw; the clock is then left at its default and the read goes on.
                 try
                 {
-                    var dt = new DateTime(year, month, day, hour, minute, second);
-                    devConf.CurrentTime = dt;
+                    devConf.CurrentTime = new DateTime(year, month, day, hour, minute, second);
                 }
                 catch (ArgumentOutOfRangeException)
                 { }
@@ -491,7 +489,7 @@ namespace Pelnenia.Moneterka.Logic
                     while (serialPort.BytesToRead < receivedBytes.Length && delay > 0)
                     {
                         delay--;
-                        System.Threading.Thread.Sleep(100);
+                        Thread.Sleep(100);
                     }
                     int count = serialPort.Read(receivedBytes, 0, receivedBytes.Length);
                     // Trims the buffer to the bytes actually received, so the length check in
@@ -531,7 +529,7 @@ namespace Pelnenia.Moneterka.Logic
                     while (serialPort.BytesToRead < receivedBytes.Length && delay > 0)
                     {
                         delay--;
-                        System.Threading.Thread.Sleep(100);
+                        Thread.Sleep(100);
                     }
                     int count = serialPort.Read(receivedBytes, 0, receivedBytes.Length);
                     receivedBytes = receivedBytes.Take(count).ToArray();
