@@ -112,7 +112,7 @@ namespace Pelnenia.Moneterka.Logic
                     serialPortTest.StopBits = StopBits.One;
                     try
                     {
-                        Common.DebugMsg(string.Format("Trying port {0} speed {1}", port, 9600));
+                        Common.DebugMsg(string.Format("Trying port {0} speed {1}", port, serialPortTest.BaudRate));
                         serialPortTest.Open();
                         // The probe sends the same identity command that GetId uses, so a port is
                         // kept only if a device on it speaks this protocol.
@@ -130,11 +130,11 @@ namespace Pelnenia.Moneterka.Logic
                         }
                         // This reads at most 8 bytes. After the 5 s ReadTimeout, a port that stays
                         // silent throws and is closed in the catch below.
-                        i = serialPortTest.Read(receivedBytes, 0, 8);
+                        i = serialPortTest.Read(receivedBytes, 0, receivedBytes.Length);
                         // The reply's first two bytes are checked only after the offset is
                         // removed, because the device encodes its replies too.
                         Decode(receivedBytes);
-                        if (i == 8 && receivedBytes[0] == 0xFF && receivedBytes[1] == 0xAC)
+                        if (i == receivedBytes.Length && receivedBytes[0] == 0xFF && receivedBytes[1] == 0xAC)
                         {
                             Common.DebugMsg("Response correct");
                             // The open port is kept as the shared link. Every later command reuses
